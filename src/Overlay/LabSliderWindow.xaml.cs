@@ -63,7 +63,7 @@ public partial class LabSliderWindow : Window, IColorOverlay
     }
 
     /// <summary>外部から現在のピッカー値(RGB)を取得</summary>
-    public (int R, int G, int B) GetCurrentRgb() => ToRgb(_c1, _c2, _c3);
+    public (int r, int g, int b) GetCurrentRgb() => ToRgb(_c1, _c2, _c3);
 
     private void RgbMode_Click(object sender, RoutedEventArgs e) => SwitchMode("RGB");
     private void HsbMode_Click(object sender, RoutedEventArgs e) => SwitchMode("HSB");

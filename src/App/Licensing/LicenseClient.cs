@@ -119,7 +119,7 @@ namespace App.Licensing
 
             // The same machine id goes in the request and into verification, so a license issued
             // for another id fails verification below.
-            string machineId = MachineIdProvider.A();
+            string machineId = MachineIdProvider.GetMachineId();
             HttpResponseMessage response;
             try
             {
@@ -177,7 +177,7 @@ namespace App.Licensing
         /// </summary>
         public static async Task<(ActivationResult, string)> TrialActivateAsync()
         {
-            string machineId = MachineIdProvider.A();
+            string machineId = MachineIdProvider.GetMachineId();
             HttpResponseMessage response;
             try
             {
@@ -225,7 +225,7 @@ namespace App.Licensing
         /// </summary>
         public static async Task<(LicenseStatus, string)> TrialValidateAsync()
         {
-            string machineId = MachineIdProvider.A();
+            string machineId = MachineIdProvider.GetMachineId();
             HttpResponseMessage response;
             try
             {
@@ -275,7 +275,7 @@ namespace App.Licensing
             if (string.IsNullOrEmpty(code))
                 return (LicenseStatus.Invalid, null);
 
-            string machineId = MachineIdProvider.A();
+            string machineId = MachineIdProvider.GetMachineId();
             HttpResponseMessage response;
             try
             {
