@@ -1,8 +1,59 @@
 using System.Windows;
+using App.Licensing;
+using PhotoshopSlider.Config;
+using PhotoshopSlider.Settings;
+using PhotoshopSlider.WebSocket;
 
 namespace PhotoshopSlider;
 
-/// <summary>The tray program: no main window; it ends through Exit or Shutdown.</summary>
+/// <summary>
+/// The tray program. Nothing starts before the license gate allows it; it ends through Exit, or
+/// when SettingsWindow deactivates this computer.
+/// </summary>
 public partial class App : Application
 {
+    private AppConfig _config = null!;
+    private PhotoshopBridge? _bridge;
+    private System.Windows.Forms.NotifyIcon? _tray;
+
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        AppPaths.MigrateLegacyDir();
+        _config = AppConfig.Load();
+
+        if (await ActivationGate.CheckAsync(reason => new ActivationWindow(reason).ShowDialog() == true) == AccessDecision.Block)
+        {
+            Shutdown();
+            return;
+        }
+
+        _bridge = new PhotoshopBridge(_config.Port);
+        _bridge.ConnectionChanged += connected => Dispatcher.BeginInvoke(() => SetTrayText(connected));
+        _bridge.Start();
+
+        _tray = new System.Windows.Forms.NotifyIcon
+        {
+            Icon = System.Drawing.SystemIcons.Application,
+            ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip(),
+            Visible = true,
+        };
+        _tray.ContextMenuStrip.Items.Add("Settings…", null, (_, _) => OpenSettings());
+        _tray.ContextMenuStrip.Items.Add("Exit", null, (_, _) => Shutdown());
+        SetTrayText(_bridge.IsConnected);
+    }
+
+    private void SetTrayText(bool connected)
+    {
+        if (_tray != null) _tray.Text = connected ? "Blask: plugin connected" : "Blask: plugin not connected";
+    }
+
+    private void OpenSettings() => new SettingsWindow(_config).ShowDialog();
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _tray?.Dispose();
+        _bridge?.Dispose();
+        base.OnExit(e);
+    }
 }
