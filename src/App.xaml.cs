@@ -15,6 +15,7 @@ public partial class App : Application
     private AppConfig _config = null!;
     private PhotoshopBridge? _bridge;
     private System.Windows.Forms.NotifyIcon? _tray;
+    private ShortcutController? _shortcuts;
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -32,6 +33,9 @@ public partial class App : Application
         _bridge.ConnectionChanged += connected => Dispatcher.BeginInvoke(() => SetTrayText(connected));
         _bridge.Start();
 
+        _shortcuts = new ShortcutController(_config, _bridge);
+        _shortcuts.Register();
+
         _tray = new System.Windows.Forms.NotifyIcon
         {
             Icon = System.Drawing.SystemIcons.Application,
@@ -48,11 +52,15 @@ public partial class App : Application
         if (_tray != null) _tray.Text = connected ? "Blask: plugin connected" : "Blask: plugin not connected";
     }
 
-    private void OpenSettings() => new SettingsWindow(_config).ShowDialog();
+    private void OpenSettings()
+    {
+        if (new SettingsWindow(_config).ShowDialog() == true) _shortcuts?.Register();
+    }
 
     protected override void OnExit(ExitEventArgs e)
     {
         _tray?.Dispose();
+        _shortcuts?.Dispose();
         _bridge?.Dispose();
         base.OnExit(e);
     }
