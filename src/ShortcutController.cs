@@ -37,6 +37,7 @@ internal sealed class ShortcutController : IDisposable
     private readonly int[] _keys = new int[6];
     private readonly SliderWindow _slider = new();
     private readonly LabSliderWindow _lab;
+    private readonly ColorWheelWindow _wheel = new();
     private bool _holding;
 
     public ShortcutController(AppConfig config, PhotoshopBridge bridge)
@@ -98,6 +99,7 @@ internal sealed class ShortcutController : IDisposable
                 case 0: await AdjustValueAsync(vk, "opacity", "Opacity", cursor); break;
                 case 1: await AdjustValueAsync(vk, "flow", "Flow", cursor); break;
                 case 2: await PickColorAsync(vk, _lab, cursor); break;
+                case 3: await PickColorAsync(vk, _wheel, cursor); break;
             }
         }
         catch

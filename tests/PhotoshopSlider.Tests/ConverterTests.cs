@@ -31,3 +31,22 @@ public class ConverterTests
         }
     }
 }
+
+public class ColorWheelGeometryTests
+{
+    [Fact]
+    public void PositionsGiveHueBySideAndSaturationByDistance()
+    {
+        Assert.Equal(0, ColorWheelGeometry.HueSaturationAt(0, 0, 100).Saturation);
+        Assert.Equal((0.0, 1.0), ColorWheelGeometry.HueSaturationAt(100, 0, 100));
+        var up = ColorWheelGeometry.HueSaturationAt(0, -100, 100);
+        Assert.Equal(90, up.Hue, 1e-9);
+        Assert.Equal(270, ColorWheelGeometry.HueSaturationAt(0, 50, 100).Hue, 1e-9);
+        Assert.Equal(1, ColorWheelGeometry.HueSaturationAt(-300, 0, 100).Saturation);
+
+        var (dx, dy) = ColorWheelGeometry.PointOf(200, 0.5, 100);
+        var back = ColorWheelGeometry.HueSaturationAt(dx, dy, 100);
+        Assert.Equal(200, back.Hue, 1e-9);
+        Assert.Equal(0.5, back.Saturation, 1e-9);
+    }
+}
