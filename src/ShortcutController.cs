@@ -4,6 +4,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using PhotoshopSlider.Config;
 using PhotoshopSlider.Overlay;
+using PhotoshopSlider.Variation;
 using PhotoshopSlider.WebSocket;
 
 namespace PhotoshopSlider;
@@ -38,6 +39,9 @@ internal sealed class ShortcutController : IDisposable
     private readonly SliderWindow _slider = new();
     private readonly LabSliderWindow _lab;
     private readonly ColorWheelWindow _wheel = new();
+    private readonly VariationWindow _variation;
+    private readonly PluginWarningWindow _warning = new();
+    private readonly StrokeVariation _strokes;
     private bool _holding;
 
     public ShortcutController(AppConfig config, PhotoshopBridge bridge)
@@ -45,6 +49,13 @@ internal sealed class ShortcutController : IDisposable
         _config = config;
         _bridge = bridge;
         _lab = new LabSliderWindow(config);
+        _variation = new VariationWindow(config);
+        // Strokes arrive on the bridge's thread; the warning shows on the UI thread.
+        _strokes = new StrokeVariation(bridge, config, () => _warning.Dispatcher.BeginInvoke(() =>
+        {
+            GetCursorPos(out var cursor);
+            _warning.ShowAt(cursor.X, cursor.Y);
+        }));
         ComponentDispatcher.ThreadPreprocessMessage += OnThreadMessage;
     }
 
@@ -88,6 +99,11 @@ internal sealed class ShortcutController : IDisposable
 
     private async void RunSession(int id)
     {
+        if (id == 5)
+        {
+            await _strokes.ToggleAsync();
+            return;
+        }
         if (_holding) return;
         _holding = true;
         try
@@ -100,6 +116,7 @@ internal sealed class ShortcutController : IDisposable
                 case 1: await AdjustValueAsync(vk, "flow", "Flow", cursor); break;
                 case 2: await PickColorAsync(vk, _lab, cursor); break;
                 case 3: await PickColorAsync(vk, _wheel, cursor); break;
+                case 4: await AdjustVariationAsync(vk, cursor); break;
             }
         }
         catch
@@ -137,6 +154,14 @@ internal sealed class ShortcutController : IDisposable
         var picked = overlay.GetCurrentRgb();
         overlay.Hide();
         await _bridge.SetForegroundColorAsync(picked.r, picked.g, picked.b);
+    }
+
+    private async Task AdjustVariationAsync(int vk, POINT at)
+    {
+        _variation.ShowAt(at.X, at.Y);
+        await HeldAsync(vk, null);
+        _variation.Hide();
+        _config.Save();
     }
 
     /// <summary>Completes when the key is released; until then onMove gets the cursor on each poll.</summary>
