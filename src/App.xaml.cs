@@ -2,6 +2,7 @@ using System.Windows;
 using App.Licensing;
 using PhotoshopSlider.Config;
 using PhotoshopSlider.Settings;
+using PhotoshopSlider.Updates;
 using PhotoshopSlider.WebSocket;
 
 namespace PhotoshopSlider;
@@ -45,6 +46,23 @@ public partial class App : Application
         _tray.ContextMenuStrip.Items.Add("Settings…", null, (_, _) => OpenSettings());
         _tray.ContextMenuStrip.Items.Add("Exit", null, (_, _) => Shutdown());
         SetTrayText(_bridge.IsConnected);
+
+        if (UpdateChecker.IsCheckDue(_config, DateTimeOffset.UtcNow)) await CheckForUpdateAsync();
+    }
+
+    private async Task CheckForUpdateAsync()
+    {
+        try
+        {
+            var info = await Task.Run(UpdateChecker.CheckAsync);
+            _config.LastUpdateCheckUtc = DateTimeOffset.UtcNow.ToString("o");
+            _config.Save();
+            if (info != null) new UpdatePromptWindow(info).Show();
+        }
+        catch
+        {
+            // No update server reachable: the next start tries again.
+        }
     }
 
     private void SetTrayText(bool connected)

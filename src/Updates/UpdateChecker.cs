@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Json;
 using App.Licensing;
+using PhotoshopSlider.Config;
 
 namespace PhotoshopSlider.Updates;
 
@@ -39,5 +41,17 @@ public static class UpdateChecker
         return remote > Version.Parse(AppInfo.Version)
             ? new UpdateInfo(remote, parsed.Url, parsed.Notes ?? "")
             : null;
+    }
+
+    /// <summary>
+    /// Whether the scheduled check at start is due: never checked (or an unreadable time), or at
+    /// least 1, 7 or 30 days since the last check for daily, weekly and monthly; "never" is never due.
+    /// </summary>
+    public static bool IsCheckDue(AppConfig config, DateTimeOffset now)
+    {
+        int days = config.UpdateCheckFrequency switch { "never" => 0, "daily" => 1, "monthly" => 30, _ => 7 };
+        if (days == 0) return false;
+        return !DateTimeOffset.TryParse(config.LastUpdateCheckUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var last)
+            || now - last >= TimeSpan.FromDays(days);
     }
 }
