@@ -6,6 +6,7 @@ using PhotoshopSlider.Config;
 using PhotoshopSlider.Overlay;
 using PhotoshopSlider.Variation;
 using PhotoshopSlider.WebSocket;
+using POINT = PhotoshopSlider.Overlay.ScreenDpi.POINT;
 
 namespace PhotoshopSlider;
 
@@ -195,11 +196,5 @@ internal sealed class ShortcutController : IDisposable
     {
         Unregister();
         ComponentDispatcher.ThreadPreprocessMessage -= OnThreadMessage;
-    }
-
-    private struct POINT
-    {
-        public int X;
-        public int Y;
     }
 }

@@ -194,7 +194,7 @@ public partial class LabSliderWindow : Window, IColorOverlay
     /// </summary>
     private static int ClampByte(double v) => (int)Math.Round(Math.Clamp(v, 0, 255));
 
-    private static SolidColorBrush Frozen(byte r, byte g, byte b)
+    internal static SolidColorBrush Frozen(byte r, byte g, byte b)
     {
         var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
         brush.Freeze();

@@ -33,7 +33,7 @@ internal static class ScreenDpi
         return 1.0;
     }
 
-    private struct POINT
+    internal struct POINT
     {
         public int X;
         public int Y;

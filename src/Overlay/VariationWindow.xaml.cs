@@ -12,8 +12,8 @@ namespace PhotoshopSlider.Overlay;
 /// </summary>
 public partial class VariationWindow : Window
 {
-    private static readonly Brush ModeOnBrush = Frozen(90, 90, 90);
-    private static readonly Brush ModeOffBrush = Frozen(46, 46, 46);
+    private static readonly Brush ModeOnBrush = LabSliderWindow.Frozen(90, 90, 90);
+    private static readonly Brush ModeOffBrush = LabSliderWindow.Frozen(46, 46, 46);
 
     private readonly AppConfig _config;
     private readonly VariationSlider[] _sliders;
@@ -68,12 +68,5 @@ public partial class VariationWindow : Window
         HsbModeButton.Background = _config.VariationMode == "HSB" ? ModeOnBrush : ModeOffBrush;
         RgbModeButton.Background = _config.VariationMode == "RGB" ? ModeOnBrush : ModeOffBrush;
         LabModeButton.Background = _config.VariationMode is "HSB" or "RGB" ? ModeOffBrush : ModeOnBrush;
-    }
-
-    private static SolidColorBrush Frozen(byte r, byte g, byte b)
-    {
-        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
-        brush.Freeze();
-        return brush;
     }
 }
