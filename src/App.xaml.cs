@@ -72,7 +72,10 @@ public partial class App : Application
 
     private void OpenSettings()
     {
-        if (new SettingsWindow(_config).ShowDialog() == true) _shortcuts?.Register();
+        // Held hotkeys would swallow the combinations that the dialog records.
+        _shortcuts?.Unregister();
+        new SettingsWindow(_config).ShowDialog();
+        _shortcuts?.Register();
     }
 
     protected override void OnExit(ExitEventArgs e)

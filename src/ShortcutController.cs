@@ -80,7 +80,7 @@ internal sealed class ShortcutController : IDisposable
         }
     }
 
-    private void Unregister()
+    public void Unregister()
     {
         for (int id = 0; id < _keys.Length; id++)
         {
