@@ -62,6 +62,7 @@ public partial class SliderWindow : Window
         double scale = ScreenDpi.ScaleAtPoint(screenX, screenY);
 
         // ウィンドウ下端がカーソルの直上になるよう、左上をオフセットして配置
+        // Setting Left back by the fill keeps the fill's end beside the cursor, where the drag then moves it.
         Left = screenX / scale - FillBar.Width;
         // The window's bottom edge sits 8 units above the cursor.
         Top = screenY / scale - (Height) - 8;

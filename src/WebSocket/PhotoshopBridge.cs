@@ -129,6 +129,7 @@ public class PhotoshopBridge : IDisposable
         }
         finally
         {
+            ws.Dispose();
             ConnectionChanged?.Invoke(false);
         }
     }
