@@ -19,7 +19,6 @@ internal sealed class ShortcutController : IDisposable
 {
     private const int WM_HOTKEY = 0x0312;
     private const uint MOD_NOREPEAT = 0x4000;
-    private const double TrackWidth = 200.0;   // SliderWindow's track: the value moves 100 per 200 units
 
     [DllImport("user32.dll")]
     private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
@@ -138,7 +137,7 @@ internal sealed class ShortcutController : IDisposable
         await HeldAsync(vk, cursor =>
         {
             // Cursor positions are physical pixels; the track is in WPF units.
-            double current = Math.Clamp(value + (cursor.X - start.X) / _slider.DpiScale * 100.0 / TrackWidth, 0, 100);
+            double current = Math.Clamp(value + (cursor.X - start.X) / _slider.DpiScale * 100.0 / SliderWindow.TrackWidth, 0, 100);
             _slider.UpdateValue(label, current);
             if ((long)Math.Round(current) == sent) return;
             sent = (long)Math.Round(current);

@@ -10,7 +10,7 @@ namespace PhotoshopSlider.Overlay;
 /// </summary>
 public partial class SliderWindow : Window
 {
-    private const double TrackWidth = 200.0;
+    public const double TrackWidth = 200.0;
 
     // Win32: ExStyle に WS_EX_NOACTIVATE(0x08000000)|WS_EX_TOOLWINDOW(0x80) を加えて非アクティブ化+タスクバー非表示
     private const int GWL_EXSTYLE = -20;
@@ -65,7 +65,7 @@ public partial class SliderWindow : Window
         // Setting Left back by the fill keeps the fill's end beside the cursor, where the drag then moves it.
         Left = screenX / scale - FillBar.Width;
         // The window's bottom edge sits 8 units above the cursor.
-        Top = screenY / scale - (Height) - 8;
+        Top = screenY / scale - Height - 8;
 
         if (!IsVisible) Show();
     }
